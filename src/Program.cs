@@ -1,0 +1,370 @@
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.Runtime.InteropServices;
+using System.Security;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using WebSockets;
+using WebSocketsCmd.Server;
+using WebSockets.Common;
+using NorvovanCamsHandle;
+using System.Configuration;
+
+namespace WebSocketsCmd
+{
+    public class Program
+    {
+        public const string APP_NAME = "NORVOVAN-CA Plugin";
+
+        public const string BRANCH_NAME = "NORVOVAN-CAMS Plugin";
+
+        public static string VERSION = "1.0.0.1";
+
+        private static readonly int port = 3883;
+
+        private static NotifyIcon notifyIcon;
+
+        private const int SW_HIDE = 0;
+
+        private const int SW_SHOW = 5;
+
+        private static IWebSocketLogger _logger;
+
+        [DllImport("kernel32.dll")]
+        private static extern IntPtr GetConsoleWindow();
+
+        [DllImport("user32.dll")]
+        private static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
+
+        private static bool CheckProcessRunning()
+        {
+            Process[] processesByName = Process.GetProcessesByName(Program.APP_NAME);
+            if (processesByName.Length > 1)
+            {
+                return true;
+            }
+            return false;
+        }
+
+        private static void KillOtherProcess(string appname)
+        {
+            try
+            {
+                // GetProcessesByName matches the process name without the ".exe" extension, so
+                // this only finds executables named exactly appname.
+                Process[] processesByName = Process.GetProcessesByName(appname);
+                int id = Process.GetCurrentProcess().Id;
+                Process[] array = processesByName;
+                for (int i = 0; i < array.Length; i++)
+                {
+                    Process process = array[i];
+                    // The current process shows up in its own name lookup and must be skipped, or
+                    // it would kill itself.
+                    if (!process.Id.Equals(id))
+                    {
+                        process.Kill();
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                _logger.Error(typeof(Program), ex);
+            }
+        }
+
+        private static string WebsocketConvert(string source, short space)
+        {
+            int num = Convert.ToInt32(char.MaxValue);
+            int num2 = Convert.ToInt32('\0');
+            char[] array = source.ToCharArray();
+            for (int i = 0; i < array.Length; i++)
+            {
+                int num3 = Convert.ToInt32(array[i]) + space;
+                if (num3 > num)
+                {
+                    num3 -= num;
+                }
+                else if (num3 < num2)
+                {
+                    num3 += num;
+                }
+                array[i] = Convert.ToChar(num3);
+            }
+            return new string(array);
+        }
+
+        /// <summary>
+        /// Copies the SecureString into unmanaged memory to read it as a normal string. The finally
+        /// block zeroes and frees that buffer even when the copy fails. If the allocation itself
+        /// throws, the pointer stays IntPtr.Zero.
+        /// </summary>
+        public static string ConvertToUnsecureString(SecureString securePassword)
+        {
+            if (securePassword == null)
+            {
+                throw new ArgumentNullException("securePassword");
+            }
+
+            IntPtr unmanagedString = IntPtr.Zero;
+            try
+            {
+                unmanagedString = Marshal.SecureStringToGlobalAllocUnicode(securePassword);
+                return Marshal.PtrToStringUni(unmanagedString);
+            }
+            finally
+            {
+                Marshal.ZeroFreeGlobalAllocUnicode(unmanagedString);
+            }
+        }
+
+        private static X509Certificate2 GetCertificate()
+        {
+            SecureString secureString = new SecureString();
+            Array.ForEach("<certificate-placeholder>".ToCharArray(), delegate (char c)
+            {
+                secureString.AppendChar(c);
+            });
+            secureString.MakeReadOnly();
+
+            SecureString secureString2 = new SecureString();
+            Array.ForEach("<certificate-password-placeholder>".ToCharArray(), delegate (char c)
+            {
+                secureString2.AppendChar(c);
+            });
+            secureString2.MakeReadOnly();
+
+            byte[] array = Convert.FromBase64String(ConvertToUnsecureString(secureString2));
+            byte[] array2 = Convert.FromBase64String(ConvertToUnsecureString(secureString));
+            // Each embedded value goes through three steps: Base64-decode, read the bytes as
+            // ASCII, then shift every character by -3. Only the certificate text is Base64-decoded
+            // once more to get the PFX bytes. The password is used as shifted text.
+            string source = WebsocketConvert(Encoding.ASCII.GetString(array2), -3);
+            string source2 = WebsocketConvert(Encoding.ASCII.GetString(array), -3);
+            X509Certificate2 x509Certificate = new X509Certificate2(Convert.FromBase64String(source), source2);
+            _logger.Information(typeof(Program), "Successfully loaded certificate", new object[0]);
+            return x509Certificate;
+        }
+
+        private static X509Certificate2 GetCertificate_SHA256_2()
+        {
+            SecureString secureString = new SecureString();
+            Array.ForEach("<certificate-sha256-placeholder>".ToCharArray(), delegate (char c)
+            {
+                secureString.AppendChar(c);
+            });
+            secureString.MakeReadOnly();
+
+            SecureString secureString2 = new SecureString();
+            Array.ForEach("<certificate-password-placeholder>".ToCharArray(), delegate (char c)
+            {
+                secureString2.AppendChar(c);
+            });
+            secureString2.MakeReadOnly();
+
+            byte[] array = Convert.FromBase64String(ConvertToUnsecureString(secureString2));
+            byte[] array2 = Convert.FromBase64String(ConvertToUnsecureString(secureString));
+            string source = WebsocketConvert(Encoding.ASCII.GetString(array2), -3);
+            string source2 = WebsocketConvert(Encoding.ASCII.GetString(array), -3);
+            X509Certificate2 x509Certificate = new X509Certificate2(Convert.FromBase64String(source), source2);
+            _logger.Information(typeof(Program), "Successfully loaded certificate", new object[0]);
+            return x509Certificate;
+        }
+
+        // SHA-1
+        private static X509Certificate2 GetCertificate_SHA1()
+        {
+            SecureString secureString = new SecureString();
+            Array.ForEach("<certificate-sha1-placeholder>".ToCharArray(), delegate (char c)
+            {
+                secureString.AppendChar(c);
+            });
+            secureString.MakeReadOnly();
+
+            SecureString secureString2 = new SecureString();
+            Array.ForEach("<certificate-password-placeholder>".ToCharArray(), delegate (char c)
+            {
+                secureString2.AppendChar(c);
+            });
+            secureString2.MakeReadOnly();
+
+            byte[] array = Convert.FromBase64String(ConvertToUnsecureString(secureString2));
+            byte[] array2 = Convert.FromBase64String(ConvertToUnsecureString(secureString));
+            string source = WebsocketConvert(Encoding.ASCII.GetString(array2), -3);
+            string source2 = WebsocketConvert(Encoding.ASCII.GetString(array), -3);
+            X509Certificate2 x509Certificate = new X509Certificate2(Convert.FromBase64String(source), source2);
+            _logger.Information(typeof(Program), "Successfully loaded certificate", new object[0]);
+            return x509Certificate;
+        }
+
+        private static X509Certificate2 GetCertificate_SHA256_Advanced()
+        {
+            SecureString secureString = new SecureString();
+            Array.ForEach("<certificate-sha256-placeholder>".ToCharArray(), delegate (char c)
+            {
+                secureString.AppendChar(c);
+            });
+            secureString.MakeReadOnly();
+
+            SecureString secureString2 = new SecureString();
+            Array.ForEach("<certificate-password-placeholder>".ToCharArray(), delegate (char c)
+            {
+                secureString2.AppendChar(c);
+            });
+            secureString2.MakeReadOnly();
+
+            byte[] array = Convert.FromBase64String(ConvertToUnsecureString(secureString2));
+            byte[] array2 = Convert.FromBase64String(ConvertToUnsecureString(secureString));
+            string source = WebsocketConvert(Encoding.ASCII.GetString(array2), -3);
+            string source2 = WebsocketConvert(Encoding.ASCII.GetString(array), -3);
+            // Unlike the other loaders, this one keeps the private key in the machine key store,
+            // persisted and exportable. Loading this way can need rights that the default user key
+            // set does not.
+            X509Certificate2 x509Certificate = new X509Certificate2(Convert.FromBase64String(source), source2, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
+            _logger.Information(typeof(Program), "Successfully loaded certificate", new object[0]);
+            return x509Certificate;
+        }
+
+        /// <summary>
+        /// Maps Environment.OSVersion to a short Windows name. Any unlisted platform or version
+        /// returns an empty string.
+        /// </summary>
+        public static string getOSInfo()
+        {
+            OperatingSystem oSVersion = Environment.OSVersion;
+            Version version = oSVersion.Version;
+            string result = "";
+            switch (oSVersion.Platform)
+            {
+                case PlatformID.Win32Windows:
+                    switch (version.Minor)
+                    {
+                        case 0:
+                            result = "95";
+                            break;
+                        case 10:
+                            result = version.Revision.ToString() != "2222A" ? "98" : "98SE";
+                            break;
+                        case 90:
+                            result = "Me";
+                            break;
+                    }
+                    break;
+                case PlatformID.Win32NT:
+                    switch (version.Major)
+                    {
+                        case 3:
+                            result = "NT 3.51";
+                            break;
+                        case 4:
+                            result = "NT 4.0";
+                            break;
+                        case 5:
+                            result = version.Minor != 0 ? "XP" : "2000";
+                            break;
+                        case 6:
+                            // Major version 6 maps minor 0 to Vista, 1 to 7 and 2 to 8. Every
+                            // other minor value maps to 8.1.
+                            result = version.Minor != 0 ? ((version.Minor != 1) ? ((version.Minor != 2) ? "8.1" : "8") : "7") : "Vista";
+                            break;
+                        // Without an application manifest that declares newer Windows support, the
+                        // reported version can stop at 6.2, so Windows 10 would be read as "8".
+                        case 10:
+                            result = "10";
+                            break;
+                    }
+                    break;
+            }
+            return result;
+        }
+
+        private static void GetOSVersion()
+        {
+            // If the OS lookup fails, only the message is logged and startup continues.
+            try
+            {
+                Utils.OSVersion(getOSInfo());
+            }
+            catch (Exception ex)
+            {
+                Utils.LOG("OSVersion", ex.Message);
+            }
+        }
+
+        [STAThread]
+        private static void Main(string[] args)
+        {
+            _logger = new WebSocketLogger();
+            Utils.LOG("Main", "Plugin starting...");
+            GetOSVersion();
+            // Other copies are killed before Listen so the fixed port is free for this process.
+            // Both process names are checked, so a copy running under either name is stopped.
+            Program.KillOtherProcess(Program.APP_NAME);
+            Program.KillOtherProcess(Program.BRANCH_NAME);
+            // Configuration is applied before the certificate is chosen and the server starts
+            // listening.
+            PluginConfig.AppConfig.Config(false);
+            try
+            {
+                using (WebSockets.WebServer webServer = new WebSockets.WebServer(new ServiceFactory(AppDomain.CurrentDomain.BaseDirectory, _logger), _logger))
+                {
+                    X509Certificate2 certificate = null;
+                    // A Startup setting of "1", "2" or "3" picks a specific certificate loader. A
+                    // missing setting or any other value falls back to GetCertificate.
+                    if (ConfigurationManager.AppSettings["Startup"] != null && ConfigurationManager.AppSettings["Startup"].Equals("1"))
+                        certificate = Program.GetCertificate_SHA1();
+                    else if (ConfigurationManager.AppSettings["Startup"] != null && ConfigurationManager.AppSettings["Startup"].Equals("2"))
+                        certificate = Program.GetCertificate_SHA256_2();
+                    else if (ConfigurationManager.AppSettings["Startup"] != null && ConfigurationManager.AppSettings["Startup"].Equals("3"))
+                        certificate = Program.GetCertificate_SHA256_Advanced();
+                    else
+                        certificate = Program.GetCertificate();
+
+                    webServer.Listen(Program.port, certificate);
+                    // Passing "0" as the first argument starts the server without a tray icon. No
+                    // arguments, or any other first argument, shows the icon and balloon.
+                    if (args == null || args.Length == 0 || !args[0].Equals("0"))
+                    {
+                        try
+                        {
+                            // A Version setting in configuration overrides the built-in VERSION,
+                            // but only for the tray text.
+                            if (ConfigurationManager.AppSettings["Version"] != null)
+                            {
+                                VERSION = ConfigurationManager.AppSettings["Version"];
+                            }
+                            notifyIcon = new NotifyIcon();
+                            notifyIcon.Text = "NORVOVAN-CAMS Plugin version " + VERSION;
+                            notifyIcon.BalloonTipTitle = BRANCH_NAME;
+                            notifyIcon.BalloonTipText = BRANCH_NAME + VERSION + " đã chạy";
+                            // The icon file is read from the application directory. If it is
+                            // missing, the exception is logged and the server keeps running
+                            // without a tray icon.
+                            notifyIcon.Icon = new Icon(AppDomain.CurrentDomain.BaseDirectory + "\\" + "ico.ico");
+                            notifyIcon.Visible = true;
+                            notifyIcon.ShowBalloonTip(300);
+                        }
+                        catch (Exception ex)
+                        {
+                            Utils.LOG("Program.CheckStarted", ex.Message);
+                        }
+                    }
+                    Utils.LOG("Main", "Plugin started");
+                    // Blocks the main thread forever, because nothing ever sets this event.
+                    // Because of that, the using block is never left normally. The process ends
+                    // only when it is killed or when an exception lands in the catch below.
+                    new ManualResetEvent(false).WaitOne();
+                }
+            }
+            catch (Exception ex)
+            {
+                _logger.Error(typeof(Program), ex);
+            }
+            // Reached only after a startup failure, such as a certificate that will not load or a
+            // port that will not bind. The process then exits with code -1.
+            Environment.Exit(-1);
+        }
+    }
+}
