@@ -123,14 +123,14 @@ namespace WebSocketsCmd
         private static X509Certificate2 GetCertificate()
         {
             SecureString secureString = new SecureString();
-            Array.ForEach("<certificate-placeholder>".ToCharArray(), delegate (char c)
+            Array.ForEach("UExMR2pqTEVEfUZGRDNqSkZWdEpWTGU2R1RIS0RkRkZEfW5IampQNFBMTEdQV0ZGRGxmSkZWdEpWTGU2R1RIS0V0RkZEa2p6ampMWERqSERQTExGR1RcTU5yXUxreWZRRFRmRVBFekpGbHRKVkxlNkdUSFBEVFx6R2pUTGxqelR1aGt6TkpuRkRqakRqTExFN0R0aUhlNU9xO285dzQ3by5yWnlUWEdxOnloUToyW2Z0V0x0TjNYfUY7b2hZaTV1UUVqRWp7Vko8O3E7M2ROclZFTXxOVk86NlVpWHNkSno4elFFWExnWzpuNWh2cXtMdGRGdmoyVzZ7UkpzdXV0WXBwM3IudX10U3VsXH1kNDpsW1BrUG1zeXk2NGU8bnZzVXhJN2tVZHl5TWp0T1g4dktkT2QuOHdnazZrc0x6Zm47NjRzUGpwSXN5Wl10ano0Tk05ajh8bDxHNTVvNk44eVxcSXRkfFk2VmVtN1V5bXJ3fWdIZm5OLktxS1NXZlU3LlR3c1U1Tnd1a295bG1pRHw2Rzpne0pJW2wue2tHNFBPVXUuPHc4M1V3eTJ6aU83O3dXZC5cey5oSXF2NGUzO21EWTtuWTlHZTdUcEV2R1F7cXNxRm1xLlE6RlpTZlJaMnpUdlFTMzY8SjlkXGU1U3IySFY5cDh9bTI5e1JMUVVUWURkfTZTdy47amRsNWdOLnwua0hoTFguO2hvZ3JLazdkdVh2XHt5ejxYSWl5MlM3SExvcU1GOUVVcEtNOzRnelhreEU0bHNEWkZpfWRzPC5zPGR1WHRSNF1PO2RSNjlvUEhVeWp5TFM1XUwzeDxMNDZLUWt4NlpLT3JZUmw6ZFx7PGdQV3tuUjRncVJEWWpGZE5IS3kybnZpRHx0NjlTelU0dnBOfHpNblQ1OU1xO1F6SXx9SG5zdDY5czZxakxMd3VzVk86SXZ5UGlYNEhwRlNtM3pTdHR3M0xIRDhxa214PHhESG1ccGk8dEpqTzxra005XXRFWGc0aVtbUm5zVHpRZlVwZU50UWd4eGhvaHZtRkZEVExKRlZ0SlZMZTZHVEhLRGRGRTxEVkU7V0ZFOm1GRTl6XE9Ocl1Ma3lmUURUek5EVE5qamVUemplSHpLRFxOTnJdTGt5ZlFEVHpFRH1EUkVEbHVcWTVnWDwzbllUTEZGRERIal1FTEtnU2p7NlkyO1l6dHR2cHx8WzI2Um9wNlc4aUdWSkZwWEw0ZTRmTWt7NHpNclE0cmY2NFVQSEkyfG9aTC40OTJrSkhcZ1p6cjlnVU85V1RuRUVqOzVmOGl9dFFFZS5xfUY6aHpFTUhSfDs2SXRnW3tSczpYaFtFS1I8ZEl0cnY3Z3psfXJPLl1tcH1ya1pRWkY1XERtTnBFZjdKNVtKUDl3RVZOT1hxe1hcTFlodkhmO3hwU1tlcX15VzRMamtUe01XRG1Fam50a25sSjx6M0VGVVh7SWpUWFBNPE5vOHhvSzhMSm1HXThubFV9V1NxO0htTHpQV0RrUERuSkVWdlJEekxkRVRESElTT3JwS248eVplSEZEN3JzOU58OTp9MnBIRXFFRGpRN3s6NkVIaTJ9ekxGRkREQA==".ToCharArray(), delegate (char c)
             {
                 secureString.AppendChar(c);
             });
             secureString.MakeReadOnly();
 
             SecureString secureString2 = new SecureString();
-            Array.ForEach("<certificate-password-placeholder>".ToCharArray(), delegate (char c)
+            Array.ForEach("akU2VFZTWH13N1NxOG52UjlWck5HM1E=".ToCharArray(), delegate (char c)
             {
                 secureString2.AppendChar(c);
             });
@@ -158,7 +158,7 @@ namespace WebSocketsCmd
             secureString.MakeReadOnly();
 
             SecureString secureString2 = new SecureString();
-            Array.ForEach("<certificate-password-placeholder>".ToCharArray(), delegate (char c)
+            Array.ForEach("akU2VFZTWH13N1NxOG52UjlWck5HM1E=".ToCharArray(), delegate (char c)
             {
                 secureString2.AppendChar(c);
             });
@@ -184,7 +184,7 @@ namespace WebSocketsCmd
             secureString.MakeReadOnly();
 
             SecureString secureString2 = new SecureString();
-            Array.ForEach("<certificate-password-placeholder>".ToCharArray(), delegate (char c)
+            Array.ForEach("akU2VFZTWH13N1NxOG52UjlWck5HM1E=".ToCharArray(), delegate (char c)
             {
                 secureString2.AppendChar(c);
             });
@@ -209,7 +209,7 @@ namespace WebSocketsCmd
             secureString.MakeReadOnly();
 
             SecureString secureString2 = new SecureString();
-            Array.ForEach("<certificate-password-placeholder>".ToCharArray(), delegate (char c)
+            Array.ForEach("akU2VFZTWH13N1NxOG52UjlWck5HM1E=".ToCharArray(), delegate (char c)
             {
                 secureString2.AppendChar(c);
             });
