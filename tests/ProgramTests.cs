@@ -66,6 +66,31 @@ public class ProgramTests
     }
 
     [Fact]
+    public void StartupPicksTheCertificateLoader()
+    {
+        X509Certificate2 Presented(string startup)
+        {
+            using (PluginProcess plugin = new PluginProcess())
+            {
+                File.WriteAllText(plugin.ConfigPath, File.ReadAllText(plugin.ConfigPath).Replace("value=\"0\"", "value=\"" + startup + "\""));
+                plugin.Start("0");
+                Assert.True(plugin.WaitFor("Plugin started"));
+                PluginProcess.Get("/", out byte[] body, out X509Certificate2 certificate);
+                return certificate;
+            }
+        }
+
+        const string EcdsaWithSha1 = "1.2.840.10045.4.1", EcdsaWithSha256 = "1.2.840.10045.4.3.2";
+        X509Certificate2 sha1 = Presented("1"), sha256 = Presented("2"), advanced = Presented("3"), other = Presented("9"), shipped = Presented("0");
+        Assert.Equal(EcdsaWithSha1, sha1.SignatureAlgorithm.Value);
+        Assert.Equal(EcdsaWithSha256, sha256.SignatureAlgorithm.Value);
+        Assert.Equal(EcdsaWithSha256, advanced.SignatureAlgorithm.Value);
+        Assert.Equal(shipped.Thumbprint, other.Thumbprint);
+        Assert.NotEqual(sha1.Thumbprint, other.Thumbprint);
+        Assert.NotEqual(sha256.Thumbprint, other.Thumbprint);
+    }
+
+    [Fact]
     public void ConvertToUnsecureStringReadsASecureString()
     {
         SecureString secure = new SecureString();
