@@ -91,6 +91,39 @@ public class ProgramTests
     }
 
     [Fact]
+    public void ShowsATrayIconAndKeepsServingWhenItCannot()
+    {
+        using (PluginProcess plugin = new PluginProcess().Start(""))
+        {
+            Assert.True(plugin.WaitFor("Plugin started"));
+            Assert.DoesNotContain("[Program.CheckStarted]", plugin.Log);
+        }
+        using (PluginProcess plugin = new PluginProcess())
+        {
+            File.Delete(Path.Combine(plugin.Dir, "ico.ico"));
+            plugin.Start("");
+            Assert.True(plugin.WaitFor("Plugin started"));
+            Assert.Contains("[Program.CheckStarted]", plugin.Log);
+            Assert.Equal(200, PluginProcess.Get("/WebSockets.dll", out _, out _));
+        }
+    }
+
+    [Fact]
+    public void ASecondCopyStopsTheFirst()
+    {
+        using (PluginProcess first = new PluginProcess(), second = new PluginProcess())
+        {
+            // Under Mono the process takes the name it has on Windows through a copy of the mono binary.
+            string mono = Path.Combine(first.Dir, Program.APP_NAME);
+            File.Copy("/usr/bin/mono", mono);
+            Assert.True(first.Start("0", mono).WaitFor("Plugin started"));
+            Assert.True(second.Start("0", mono).WaitFor("Plugin started"));
+            Assert.True(first.Process.WaitForExit(10000));
+            Assert.Equal(200, PluginProcess.Get("/WebSockets.dll", out _, out _));
+        }
+    }
+
+    [Fact]
     public void ConvertToUnsecureStringReadsASecureString()
     {
         SecureString secure = new SecureString();
