@@ -4,7 +4,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security;
 using System.Security.Cryptography.X509Certificates;
-using System.Xml;
 using WebSocketsCmd;
 using Xunit;
 
@@ -23,6 +22,13 @@ public class ProgramTests
             Assert.Equal(File.ReadAllBytes(Path.Combine(plugin.Dir, "WebSockets.dll")), body);
             Assert.Equal("CN=localhost", certificate.Subject);
             Assert.Equal(404, PluginProcess.Get("/missing.txt", out body, out certificate));
+            // A connection that fails is logged, and the server goes on.
+            using (TcpClient plain = new TcpClient("127.0.0.1", 3883))
+            {
+                plain.GetStream().Write(new byte[] { 1, 2, 3 }, 0, 3);
+            }
+            Assert.True(plugin.WaitFor("[WebServer]"));
+            Assert.Equal(200, PluginProcess.Get("/ico.ico", out body, out certificate));
             Assert.Contains("Successfully loaded certificate", plugin.Log);
         }
     }
@@ -50,18 +56,12 @@ public class ProgramTests
     [Fact]
     public void PutsBackAMissingStartupSetting()
     {
+        const string Startup = "<add key=\"Startup\" value=\"0\" />";
         using (PluginProcess plugin = new PluginProcess())
         {
-            XmlDocument config = new XmlDocument();
-            config.Load(plugin.ConfigPath);
-            XmlNode setting = config.SelectSingleNode("//appSettings/add[@key='Startup']");
-            setting.ParentNode.RemoveChild(setting);
-            config.Save(plugin.ConfigPath);
-
-            plugin.Start("0");
-            Assert.True(plugin.WaitFor("Plugin started"));
-            config.Load(plugin.ConfigPath);
-            Assert.Equal("0", config.SelectSingleNode("//appSettings/add[@key='Startup']/@value")?.Value);
+            File.WriteAllText(plugin.ConfigPath, File.ReadAllText(plugin.ConfigPath).Replace(Startup, ""));
+            Assert.True(plugin.Start("0").WaitFor("Plugin started"));
+            Assert.Contains(Startup, File.ReadAllText(plugin.ConfigPath));
         }
     }
 
