@@ -75,7 +75,7 @@ public class ProgramTests
                 File.WriteAllText(plugin.ConfigPath, File.ReadAllText(plugin.ConfigPath).Replace("value=\"0\"", "value=\"" + startup + "\""));
                 plugin.Start("0");
                 Assert.True(plugin.WaitFor("Plugin started"));
-                PluginProcess.Get("/", out byte[] body, out X509Certificate2 certificate);
+                PluginProcess.Get("/", out _, out X509Certificate2 certificate);
                 return certificate;
             }
         }
@@ -113,7 +113,7 @@ public class ProgramTests
     {
         using (PluginProcess first = new PluginProcess(), second = new PluginProcess())
         {
-            // Under Mono the process takes the name it has on Windows through a copy of the mono binary.
+            // Started through a copy of the mono binary that has the exe's name, the process name it has on Windows.
             string mono = Path.Combine(first.Dir, Program.APP_NAME);
             File.Copy("/usr/bin/mono", mono);
             Assert.True(first.Start("0", mono).WaitFor("Plugin started"));

@@ -41,7 +41,7 @@ namespace WebSockets
                         new Thread(() => Serve(client, certificate)) { IsBackground = true }.Start();
                     }
                 }
-                catch (Exception) when (_listener == null)
+                catch (SocketException)
                 {
                     // Dispose stopped the listener.
                 }
@@ -90,9 +90,7 @@ namespace WebSockets
 
         public void Dispose()
         {
-            TcpListener listener = _listener;
-            _listener = null;
-            listener?.Stop();
+            _listener?.Stop();
         }
     }
 }
