@@ -245,7 +245,7 @@ namespace WebSocketsCmd
                             result = "95";
                             break;
                         case 10:
-                            result = version.Revision.ToString() != "2222A" ? "98" : "98SE";
+                            result = version.Build != 2222 ? "98" : "98SE";
                             break;
                         case 90:
                             result = "Me";
