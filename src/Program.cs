@@ -57,10 +57,9 @@ namespace WebSocketsCmd
                 // this only finds executables named exactly appname.
                 Process[] processesByName = Process.GetProcessesByName(appname);
                 int id = Process.GetCurrentProcess().Id;
-                Process[] array = processesByName;
-                for (int i = 0; i < array.Length; i++)
+                for (int i = 0; i < processesByName.Length; i++)
                 {
-                    Process process = array[i];
+                    Process process = processesByName[i];
                     // The current process shows up in its own name lookup and must be skipped, or
                     // it would kill itself.
                     if (!process.Id.Equals(id))
