@@ -143,7 +143,7 @@ namespace WebSocketsCmd
             string source = WebsocketConvert(Encoding.ASCII.GetString(array2), -3);
             string source2 = WebsocketConvert(Encoding.ASCII.GetString(array), -3);
             X509Certificate2 x509Certificate = new X509Certificate2(Convert.FromBase64String(source), source2);
-            _logger.Information(typeof(Program), "Successfully loaded certificate", new object[0]);
+            _logger.Information(typeof(Program), "Successfully loaded certificate");
             return x509Certificate;
         }
 
@@ -168,7 +168,7 @@ namespace WebSocketsCmd
             string source = WebsocketConvert(Encoding.ASCII.GetString(array2), -3);
             string source2 = WebsocketConvert(Encoding.ASCII.GetString(array), -3);
             X509Certificate2 x509Certificate = new X509Certificate2(Convert.FromBase64String(source), source2);
-            _logger.Information(typeof(Program), "Successfully loaded certificate", new object[0]);
+            _logger.Information(typeof(Program), "Successfully loaded certificate");
             return x509Certificate;
         }
 
@@ -194,7 +194,7 @@ namespace WebSocketsCmd
             string source = WebsocketConvert(Encoding.ASCII.GetString(array2), -3);
             string source2 = WebsocketConvert(Encoding.ASCII.GetString(array), -3);
             X509Certificate2 x509Certificate = new X509Certificate2(Convert.FromBase64String(source), source2);
-            _logger.Information(typeof(Program), "Successfully loaded certificate", new object[0]);
+            _logger.Information(typeof(Program), "Successfully loaded certificate");
             return x509Certificate;
         }
 
@@ -222,7 +222,7 @@ namespace WebSocketsCmd
             // persisted and exportable. Loading this way can need rights that the default user key
             // set does not.
             X509Certificate2 x509Certificate = new X509Certificate2(Convert.FromBase64String(source), source2, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
-            _logger.Information(typeof(Program), "Successfully loaded certificate", new object[0]);
+            _logger.Information(typeof(Program), "Successfully loaded certificate");
             return x509Certificate;
         }
 
