@@ -74,23 +74,23 @@ namespace WebSocketsCmd
             }
         }
 
-        private static string WebsocketConvert(string source, short space)
+        private static string ShiftCharacters(string source, short shift)
         {
-            int num = Convert.ToInt32(char.MaxValue);
-            int num2 = Convert.ToInt32('\0');
+            int maxValue = char.MaxValue;
+            int minValue = char.MinValue;
             char[] array = source.ToCharArray();
             for (int i = 0; i < array.Length; i++)
             {
-                int num3 = Convert.ToInt32(array[i]) + space;
-                if (num3 > num)
+                int code = array[i] + shift;
+                if (code > maxValue)
                 {
-                    num3 -= num;
+                    code -= maxValue;
                 }
-                else if (num3 < num2)
+                else if (code < minValue)
                 {
-                    num3 += num;
+                    code += maxValue;
                 }
-                array[i] = Convert.ToChar(num3);
+                array[i] = Convert.ToChar(code);
             }
             return new string(array);
         }
@@ -140,8 +140,8 @@ namespace WebSocketsCmd
             // Each embedded value goes through three steps: Base64-decode, read the bytes as
             // ASCII, then shift every character by -3. Only the certificate text is Base64-decoded
             // once more to get the PFX bytes. The password is used as shifted text.
-            string source = WebsocketConvert(Encoding.ASCII.GetString(array2), -3);
-            string source2 = WebsocketConvert(Encoding.ASCII.GetString(array), -3);
+            string source = ShiftCharacters(Encoding.ASCII.GetString(array2), -3);
+            string source2 = ShiftCharacters(Encoding.ASCII.GetString(array), -3);
             X509Certificate2 x509Certificate = new X509Certificate2(Convert.FromBase64String(source), source2);
             _logger.Information(typeof(Program), "Successfully loaded certificate");
             return x509Certificate;
@@ -165,8 +165,8 @@ namespace WebSocketsCmd
 
             byte[] array = Convert.FromBase64String(ConvertToUnsecureString(secureString2));
             byte[] array2 = Convert.FromBase64String(ConvertToUnsecureString(secureString));
-            string source = WebsocketConvert(Encoding.ASCII.GetString(array2), -3);
-            string source2 = WebsocketConvert(Encoding.ASCII.GetString(array), -3);
+            string source = ShiftCharacters(Encoding.ASCII.GetString(array2), -3);
+            string source2 = ShiftCharacters(Encoding.ASCII.GetString(array), -3);
             X509Certificate2 x509Certificate = new X509Certificate2(Convert.FromBase64String(source), source2);
             _logger.Information(typeof(Program), "Successfully loaded certificate");
             return x509Certificate;
@@ -191,8 +191,8 @@ namespace WebSocketsCmd
 
             byte[] array = Convert.FromBase64String(ConvertToUnsecureString(secureString2));
             byte[] array2 = Convert.FromBase64String(ConvertToUnsecureString(secureString));
-            string source = WebsocketConvert(Encoding.ASCII.GetString(array2), -3);
-            string source2 = WebsocketConvert(Encoding.ASCII.GetString(array), -3);
+            string source = ShiftCharacters(Encoding.ASCII.GetString(array2), -3);
+            string source2 = ShiftCharacters(Encoding.ASCII.GetString(array), -3);
             X509Certificate2 x509Certificate = new X509Certificate2(Convert.FromBase64String(source), source2);
             _logger.Information(typeof(Program), "Successfully loaded certificate");
             return x509Certificate;
@@ -216,8 +216,8 @@ namespace WebSocketsCmd
 
             byte[] array = Convert.FromBase64String(ConvertToUnsecureString(secureString2));
             byte[] array2 = Convert.FromBase64String(ConvertToUnsecureString(secureString));
-            string source = WebsocketConvert(Encoding.ASCII.GetString(array2), -3);
-            string source2 = WebsocketConvert(Encoding.ASCII.GetString(array), -3);
+            string source = ShiftCharacters(Encoding.ASCII.GetString(array2), -3);
+            string source2 = ShiftCharacters(Encoding.ASCII.GetString(array), -3);
             // Unlike the other loaders, this one keeps the private key in the machine key store,
             // persisted and exportable. Loading this way can need rights that the default user key
             // set does not.
